@@ -358,6 +358,100 @@ namespace torneTec.SystemDesk.Components.DDExtractor
             return typedefDictionary;
         }
 
+        /// <summary>
+        /// Creates dictionary of VD scalings of DD scalings.
+        /// </summary>
+        /// <param name="varDescription"></param>
+        /// <param name="scalingHandles"></param>
+        /// <returns></returns>
+        private static Dictionary<uint, IVDScaling> CreateVDScalings(VariableDescription varDescription, Dictionary<uint, List<DSCDDVariable>> scalingHandles)
+        {
+            Dictionary<uint, IVDScaling> scalingDictionary = new Dictionary<uint, IVDScaling>();
+            Dictionary<uint, List<DSCDDScaling>> unitHandles = GetDDUnitHandles(scalingHandles.Keys);
+            foreach (uint scalingHandle in scalingHandles.Keys)
+            {
+                DSCDDScaling ddScaling = new DSCDDScaling(scalingHandle);
+                IVDScaling scaling = new ScalingClass();
+                scaling.Name = CreateUniqueScalingName("Scaling", ddScaling.Name, varDescription.Scalings);
+                double lsb = 1;
+                ddScaling.GetLsb(ref lsb);
+                double offset = 0;
+                ddScaling.GetOffset(ref offset);
+                scaling.LSB = lsb;
+                scaling.Offset = offset;
+                foreach (uint unitHandle in unitHandles.Keys)
+                {
+                    if (unitHandles[unitHandle].Contains(ddScaling))
+                    {
+                        scaling.Unit = new DSCDDUnit(unitHandle).Name;
+                    }
+                }
+                scaling.Format = evaluateFormatString(ddScaling, scalingHandles, scalingHandle, lsb, offset);
+
+                if (ShowValidationResults(scaling.Validate(VDValidationLevelConstants.ExternalDatabase)))
+                {
+                    scalingDictionary.Add(scalingHandle, varDescription.Scalings.Add(scaling));
+                }
+            }
+            return scalingDictionary;
+        }
+
+        private static void CreateVDMeasurements(VariableDescription varDescription, List<uint> measurementHandles, Dictionary<uint, IVDScaling> scalingsDictionary, Dictionary<string, XmlDocument> symbolTypeDescription, Dictionary<uint, Typedef> typeDictionary, ref Dictionary<uint, IVDVariable> variableDictionary)
+        {
+            CreateVDVariables(varDescription, measurementHandles, VDVariableKindConstants.Measurement, scalingsDictionary, typeDictionary, symbolTypeDescription, variableDictionary);
+        }
+
+        private static void CreateVDCharacteristics(VariableDescription varDescription, List<uint> characteristicHandles, Dictionary<uint, IVDScaling> scalingsDictionary, Dictionary<uint, Typedef> typeDictionary, Dictionary<string, XmlDocument> symbolTypeDescription, ref Dictionary<uint, IVDVariable> variableDictionary)
+        {
+            CreateVDVariables(varDescription, characteristicHandles, VDVariableKindConstants.Characteristic, scalingsDictionary, typeDictionary, symbolTypeDescription, variableDictionary);
+        }
+
+        /// <summary>
+        /// Creates the VD variables of the given kind from DD variables; the created ones are added to variableDictionary.
+        /// </summary>
+        private static void CreateVDVariables(VariableDescription varDescription, List<uint> variableHandles, VDVariableKindConstants kind, Dictionary<uint, IVDScaling> scalingsDictionary, Dictionary<uint, Typedef> typeDictionary, Dictionary<string, XmlDocument> symbolTypeDescription, Dictionary<uint, IVDVariable> variableDictionary)
+        {
+            foreach (uint variableHandle in variableHandles)
+            {
+                DSCDDVariable ddVariable = new DSCDDVariable(variableHandle);
+                IVDVariable variable = new VariableClass();
+                variable.Name = CreateUniqueVariableName("Variable", ddVariable.Name, varDescription.Variables);
+                variable.Kind = kind;
+
+                uint typeHandle = DdCDDConstants._NOT_A_DDHANDLE;
+                ddVariable.GetType(ref typeHandle, (ushort)0);
+                if (typeDictionary.ContainsKey(typeHandle))
+                {
+                    variable.Typedef = typeDictionary[typeHandle];
+                }
+
+                ushort index = 0;
+                DSCDDScaling ddScaling = ddVariable.GetScalingTarget(ref index, (ushort)0);
+                if (scalingsDictionary.ContainsKey(ddScaling.Handle))
+                {
+                    variable.Scaling = scalingsDictionary[ddScaling.Handle];
+                }
+
+                ByteOrderEnum byteOrder = ByteOrderEnum._INTEL_BYTE_ORDER;
+                if (ddVariable.GetByteOrder(ref byteOrder) == 0)
+                {
+                    variable.ByteOrder = GetVDByteOrder(byteOrder);
+                }
+                setMinMax(ddVariable, variable);
+
+                if (symbolTypeDescription.ContainsKey(ddVariable.Name))
+                {
+                    variable.TypeInformation = (XmlDocument)symbolTypeDescription[ddVariable.Name].Clone();
+                    MarkComponentsOfStruct(variable, variable.TypeInformation);
+                }
+
+                if (ShowValidationResults(variable.Validate(VDValidationLevelConstants.ExternalDatabase)))
+                {
+                    variableDictionary.Add(variableHandle, varDescription.Variables.Add(variable));
+                }
+            }
+        }
+
         #region needed methods
 
         private static string evaluateFormatString(DSCDDScaling ddScaling, Dictionary<uint, List<DSCDDVariable>> scalingHandles, uint currentScalingHandle, double lsb, double offset)

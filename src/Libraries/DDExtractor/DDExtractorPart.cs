@@ -261,12 +261,12 @@ namespace torneTec.SystemDesk.Components.DDExtractor.Internal
           var implementationDictionary = new Dictionary<string, IExclusiveAreaImplementation>();
           foreach (ISwComponentInstance instance in rteConfigurationWrapper.SwComponentInstance)
           {
-            foreach (IExclusiveAreaImplementation implementation in instance.ExclusiveAreaImplementation)
+            foreach (IExclusiveAreaImplementation eaImplementation in instance.ExclusiveAreaImplementation)
             {
-              key = implementation.ExclusiveAreaRef;
+              key = eaImplementation.ExclusiveAreaRef;
               if (!implementationDictionary.ContainsKey(key))
               {
-                implementationDictionary.Add(key, implementation);
+                implementationDictionary.Add(key, eaImplementation);
               }
             }
           }

@@ -62,7 +62,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                 throw new DDExtractor.Exceptions.ProtectedEntityNotAvailableException();
             }
 
-            switch (GetDDProperty(ddProtectionMechanism.GetKind))
+            switch (GetDDProperty<ProtectionMechanismKindEnum>(ddProtectionMechanism.GetKind))
             {
                 case ProtectionMechanismKindEnum.None:
                     SetImplMechanism(targetExecEntityRef, EnumExclusiveAreaImplMechanism.GlobalInterruptLock);

@@ -20,7 +20,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
 
             var exclusiveAreaImplementation = Entity;
 
-            var kind = GetDDProperty(ddProtectionMechanism.GetKind);
+            var kind = GetDDProperty<ProtectionMechanismKindEnum>(ddProtectionMechanism.GetKind);
             if (kind == ProtectionMechanismKindEnum.OsResource_AR3)
             {
                 // OsResource protection?

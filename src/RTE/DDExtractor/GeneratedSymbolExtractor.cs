@@ -6,6 +6,8 @@ namespace torneTec.SystemDesk.Components.DDExtractor
 
     using dsdddotnetapi;
 
+    using torneTec.Common.BasicVarDesc;
+
     public class GeneratedSymbolExtractor : EntityExtractorBase<object>
     {
         #region Methods
@@ -22,6 +24,26 @@ namespace torneTec.SystemDesk.Components.DDExtractor
             CheckDDHandle(ddVariable.Handle);
             var SrcRefs = new List<string>();
             ddVariable.GetSrcRefs(ref SrcRefs);
+        }
+
+        /// <summary>
+        /// Collects the type information of the generated symbols: symbol name -> type of its root structure.
+        /// </summary>
+        /// <param name="symbolExtractors">Extractors of the generated symbols.</param>
+        /// <param name="varDesc">Variable description being built.</param>
+        /// <param name="symbolTypeDescription">Table of the symbols' type information.</param>
+        public static void Extract(List<GeneratedSymbolExtractor> symbolExtractors, VariableDescription varDesc, ref Dictionary<string, XmlDocument> symbolTypeDescription)
+        {
+            var distinctSymbolHandles = new List<uint>();
+            foreach (GeneratedSymbolExtractor extractor in symbolExtractors)
+            {
+                if (!distinctSymbolHandles.Contains(extractor.DDID))
+                {
+                    distinctSymbolHandles.Add(extractor.DDID);
+                    extractor.Extract(null, null);
+                    symbolTypeDescription[GetSymbolName(extractor.DDID)] = GetTypeInfo(extractor.DDID);
+                }
+            }
         }
 
         private static string getSourceRef(uint ddSymbol)

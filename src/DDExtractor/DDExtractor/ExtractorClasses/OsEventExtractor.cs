@@ -64,6 +64,35 @@ namespace torneTec.SystemDesk.Components.DDExtractor
         }
 
         /// <summary>
+        /// Extracts the read DD information to the associated RTE configuration.
+        /// </summary>
+        /// <param name="rteConfig">RTE configuration wrapper entity.</param>
+        /// <param name="osConfig">OS configuration wrapper entity.</param>
+        public override void Extract(
+            IRte rteConfig,
+            IOs osConfig)
+        {
+            var ddEvent = new DSCDDEvent(DDID);
+            CheckDDHandle(ddEvent.Handle);
+
+            // Add the event, if it is not present
+            osEvent = osConfig.OsEvent.GetContainerByName(ddEvent.Name);
+            if (osEvent == null)
+            {
+                osEvent = osConfig.OsEvent.AddNew(ddEvent.Name);
+            }
+            osEvent.Description = GetDDProperty<string>(ddEvent.GetDescription);
+
+            // Reference the event from the task in which it is configured
+            ushort errorCode = 0;
+            var ddTask = ddEvent.GetTaskRefTarget(ref errorCode);
+            osTaskRef = errorCode == 0 ? osConfig.OsTask.GetContainerByName(ddTask.Name) : null;
+            if (osTaskRef != null && !osTaskRef.OsTaskEventRef.Contains(osEvent.ToString()))
+            {
+                osTaskRef.OsTaskEventRef.Add(osEvent.ToString());
+            }
+        }
+        /// <summary>
         /// Returns an indication whether the given event model has a referenced wait point in it.
         /// </summary>
         /// <param name="rteViewEvent">Event model.</param>

@@ -22,7 +22,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
             CheckDDHandle(protectionMechanism.Handle);
 
             IRteInterrunableVariable interrunnableVariable = this.Entity;
-            int value = (int)GetDDProperty(protectionMechanism.GetKind);
+            int value = (int)GetDDProperty<ProtectionMechanismKindEnum>(protectionMechanism.GetKind);
             switch (value)
             {
                 case -1:

@@ -44,7 +44,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
             if (this.osAlarm == null)
             {
                 this.osAlarm = osConfig.OsAlarm.AddNew(ddAlarm.Name);
-                this.osAlarm.Description = GetDDProperty(ddAlarm.GetDescription);
+                this.osAlarm.Description = GetDDProperty<string>(ddAlarm.GetDescription);
 
                 IOsCounter refOsCounter = null;
                 ushort err  = 0;
@@ -71,10 +71,10 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                         = this.osAlarm.OsAlarmAutostart.AddNew(ddAutostart.Name);
 
                     osAutostart.OsAlarmAlarmTime
-                        = (long)GetDDProperty(ddAlarm.GetAutoStartStart);
+                        = (long)GetDDProperty<uint>(ddAlarm.GetAutoStartStart);
 
                     osAutostart.OsAlarmCycleTime
-                                = (long)GetDDProperty(ddAlarm.GetAutoStartCycle);
+                                = (long)GetDDProperty<uint>(ddAlarm.GetAutoStartCycle);
 
                     int[] indices = ddAutostart.GetIndicesOfAutoRenameProperty("ApplicationModeRef");
                     foreach (int index in indices)
@@ -106,7 +106,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                                                 p = osAppMode.GetType().GetProperty("Description");
                                                 if (p != null)
                                                 {
-                                                    p.SetValue(osAppMode, GetDDProperty(ddAppMode.GetDescription), null);
+                                                    p.SetValue(osAppMode, GetDDProperty<string>(ddAppMode.GetDescription), null);
                                                 }
                                             }
                                         }
@@ -146,7 +146,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                 DSCDDAction ddAction = GetAction(ddAlarm);
                 if (ddAction != null)
                 {
-                    ActionKindEnum actionKind = GetDDProperty(ddAction.GetActionKind);
+                    ActionKindEnum actionKind = GetDDProperty<ActionKindEnum>(ddAction.GetActionKind);
 
                     switch (actionKind)
                     {
@@ -193,7 +193,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                                         EnumOsAlarmAction.OsAlarmCallback.ToString());
 
                                 err = 0;
-                                string ddCallback = GetDDProperty(ddAction.GetCallbackName);
+                                string ddCallback = GetDDProperty<string>(ddAction.GetCallbackName);
                                 if (err != 0 || string.IsNullOrEmpty(ddCallback))
                                 {
                                     return;
