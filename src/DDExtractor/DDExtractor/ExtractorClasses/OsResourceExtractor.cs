@@ -259,7 +259,10 @@ namespace torneTec.SystemDesk.Components.DDExtractor
             {
                 foreach (var osResource in taskResourceMap[osTask])
                 {
-                    osTask.OsTaskResourceRef.Add(osResource.ToString());
+                    if (!osTask.OsTaskResourceRef.Contains(osResource.ToString()))
+                    {
+                        osTask.OsTaskResourceRef.Add(osResource.ToString());
+                    }
                 }
             }
         }
