@@ -96,7 +96,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
 
                         // create relative uri
                         ehUriOfWorkspace = new Uri(pStringCurrentDir + "/", UriKind.Absolute);
-                        Uri ehUri = new Uri(pStringCurrentDir + "\\" + ehResult, UriKind.Absolute);
+                        Uri ehUri = new Uri(Path.Combine(pStringCurrentDir, ehResult), UriKind.Absolute);
 
                         // make uri relative to cd dir
                         ehUri = ehUriOfWorkspace.MakeRelativeUri(ehUri);
