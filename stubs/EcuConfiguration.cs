@@ -18,8 +18,6 @@ namespace torneTec.SystemDesk.Entities.EcuConfigurations
 {
     public class EcuConfiguration
     {
-        public string Name { get; set; }
-
         public List<ModuleConfiguration> Modules { get; } = new List<ModuleConfiguration>();
 
         public EcuSoftwareCompositionValue EcuSWComposition { get; set; }
@@ -42,7 +40,7 @@ namespace torneTec.SystemDesk.Entities.EcuConfigurations
         }
 
         /// <summary>
-        /// Loads an ECU configuration: &lt;EcuConfiguration Name&gt; holding &lt;Module Name Definition [DefinitionFile]&gt;
+        /// Loads an ECU configuration: &lt;EcuConfiguration&gt; holding &lt;Module Name Definition [DefinitionFile]&gt;
         /// elements, which hold &lt;Container Name Definition&gt; elements with &lt;Parameter Definition Value&gt;,
         /// &lt;Reference Definition Value&gt; and sub-containers. A definition without a leading '/' is relative to the
         /// definition of the element around it.
@@ -50,7 +48,7 @@ namespace torneTec.SystemDesk.Entities.EcuConfigurations
         public static EcuConfiguration Load(string path)
         {
             var root = XDocument.Load(path).Root;
-            var ecu = new EcuConfiguration { Name = (string)root.Attribute("Name") };
+            var ecu = new EcuConfiguration();
             foreach (var element in root.Elements("Module"))
             {
                 var module = new ModuleConfiguration
