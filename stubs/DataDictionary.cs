@@ -224,9 +224,14 @@ namespace dsdddotnetapi
         }
 
         /// <summary>The child with that name; err = 1 and an invalid object when there is none.</summary>
-        internal DSCDDObject Child(string name, ref ushort err)
+        internal DSCDDObject Child(string name, ref ushort err) => Child(n => n.Name == name, ref err);
+
+        /// <summary>The first child of that kind; err = 1 and an invalid object when there is none.</summary>
+        internal DSCDDObject Child(ObjectKindEnum kind, ref ushort err) => Child(n => n.Kind == kind, ref err);
+
+        private DSCDDObject Child(Func<DdCDD.Node, bool> match, ref ushort err)
         {
-            DdCDD.Node child = Children.FirstOrDefault(n => n.Name == name);
+            DdCDD.Node child = Children.FirstOrDefault(match);
             err = (ushort)(child == null ? 1 : 0);
             return new DSCDDObject(child?.Handle ?? DdCDDConstants._NOT_A_DDHANDLE);
         }
@@ -306,7 +311,7 @@ namespace dsdddotnetapi
     {
         public DSCDDAlarm(uint handle) : base(handle, ObjectKindEnum.Alarm) { }
         public DSCDDCounter GetCounterRefTarget(ref ushort err) => Target<DSCDDCounter>("CounterRef", ref err);
-        public DSCDDObject GetAutoStart(ref ushort err) => Child("AutoStart", ref err);
+        public DSCDDObject GetAutoStart(ref ushort err) => Child(ObjectKindEnum.AutoStart, ref err);
 
         public ushort GetAutoStartStart(ref uint value)
         {

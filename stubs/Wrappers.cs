@@ -2,12 +2,15 @@
 // CmnEcuConfigBaseServices, EcuConfigurationServices.WrapperEntityImportExport): typed wrapper objects for the Os
 // and Rte module configurations, WrapperGenerator that makes one for a known module definition, and EntityImport /
 // EntityExport that copy a module configuration into a wrapper and back. A wrapper property maps to the
-// parameter, reference or sub-container whose definition ends in the property's name.
+// parameter, reference or sub-container whose definition ends in the property's name. A wrapper remembers the
+// container it was imported from and the values that were imported or set: export writes back only those, and keeps
+// what the wrapper doesn't model.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using torneTec.CmnEcuConfigBaseServices;
 using torneTec.CmnEcuConfigBaseServices.Messages;
 using torneTec.SystemDesk.Components.RteGenerationController.ExportedTypes;
@@ -25,9 +28,15 @@ namespace torneTec.CmnEcuConfigBaseServices
     {
         internal ContainerBase parent;
 
+        /// <summary>The container it was imported from; null for a new one.</summary>
+        internal EcuConfigurationContainer source;
+
+        /// <summary>The values that were imported or set, by property name.</summary>
+        internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
+
         public string Name { get; internal set; }
 
-        public string Description { get; set; }
+        public string Description { get => Get<string>(); set => Set(value); }
 
         public string GetName()
         {
@@ -39,18 +48,32 @@ namespace torneTec.CmnEcuConfigBaseServices
             return (parent == null ? string.Empty : parent.ToString()) + "/" + Name;
         }
 
-        /// <summary>The sub-containers, each with the name of the property that holds it.</summary>
+        /// <summary>The sub-containers, each with the name of the property that holds it; a single one only when it
+        /// was imported or holds a value.</summary>
         internal IEnumerable<KeyValuePair<string, ContainerBase>> SubContainers()
         {
             foreach (var property in GetType().GetProperties().Where(p => p.GetSetMethod() == null))
             {
                 object value = property.GetValue(this);
-                IEnumerable items = value is ContainerBase ? new[] { value } : value as IContainerCollection;
+                IEnumerable items = value is ContainerBase single ? (single.Used ? new[] { value } : null) : value as IContainerCollection;
                 foreach (ContainerBase item in items ?? new object[0])
                 {
                     yield return new KeyValuePair<string, ContainerBase>(property.Name, item);
                 }
             }
+        }
+
+        private bool Used => source != null || values.Count > 0 || SubContainers().Any();
+
+        protected T Get<T>([CallerMemberName] string name = null)
+        {
+            object value;
+            return values.TryGetValue(name, out value) ? (T)value : default(T);
+        }
+
+        protected void Set(object value, [CallerMemberName] string name = null)
+        {
+            values[name] = value;
         }
     }
 
@@ -114,7 +137,7 @@ namespace torneTec.SystemDesk.Components.RteGenerationController.ExportedTypes
 {
     public enum EnumOsCounterType { Hardware, Software }
 
-    public enum EnumOsResourceProperty { STANDARD, LINKED, SPINLOCK }
+    public enum EnumOsResourceProperty { STANDARD, LINKED, INTERNAL, SPINLOCK }
 
     public enum EnumOsAlarmAction { OsAlarmActivateTask, OsAlarmCallback, OsAlarmSetEvent }
 
@@ -300,22 +323,22 @@ namespace torneTec.SystemDesk.Libraries.EcuConfigurationServices.WrapperEntityIm
 
     public class OsCounter : ContainerBase, IOsCounter
     {
-        public uint OsCounterMaxAllowedValue { get; set; }
+        public uint OsCounterMaxAllowedValue { get => Get<uint>(); set => Set(value); }
 
-        public uint OsCounterMinCycle { get; set; }
+        public uint OsCounterMinCycle { get => Get<uint>(); set => Set(value); }
 
-        public uint OsCounterTicksPerBase { get; set; }
+        public uint OsCounterTicksPerBase { get => Get<uint>(); set => Set(value); }
 
-        public EnumOsCounterType OsCounterType { get; set; }
+        public EnumOsCounterType OsCounterType { get => Get<EnumOsCounterType>(); set => Set(value); }
 
-        public double OsSecondsPerTick { get; set; }
+        public double OsSecondsPerTick { get => Get<double>(); set => Set(value); }
     }
 
     public class OsResource : ContainerBase, IOsResource
     {
-        public EnumOsResourceProperty OsResourceProperty { get; set; }
+        public EnumOsResourceProperty OsResourceProperty { get => Get<EnumOsResourceProperty>(); set => Set(value); }
 
-        public string OsResourceLinkedResourceRef { get; set; }
+        public string OsResourceLinkedResourceRef { get => Get<string>(); set => Set(value); }
     }
 
     public class OsAlarm : ContainerBase, IOsAlarm
@@ -326,7 +349,7 @@ namespace torneTec.SystemDesk.Libraries.EcuConfigurationServices.WrapperEntityIm
             OsAlarmAction = new OsAlarmAction { Name = "OsAlarmAction", parent = this };
         }
 
-        public string OsAlarmCounterRef { get; set; }
+        public string OsAlarmCounterRef { get => Get<string>(); set => Set(value); }
 
         public ContainerCollection<IOsAlarmAutostart> OsAlarmAutostart { get; }
 
@@ -335,9 +358,9 @@ namespace torneTec.SystemDesk.Libraries.EcuConfigurationServices.WrapperEntityIm
 
     public class OsAlarmAutostart : ContainerBase, IOsAlarmAutostart
     {
-        public long OsAlarmAlarmTime { get; set; }
+        public long OsAlarmAlarmTime { get => Get<long>(); set => Set(value); }
 
-        public long OsAlarmCycleTime { get; set; }
+        public long OsAlarmCycleTime { get => Get<long>(); set => Set(value); }
 
         public IList<string> OsAlarmAppModeRef { get; } = new List<string>();
     }
@@ -351,7 +374,7 @@ namespace torneTec.SystemDesk.Libraries.EcuConfigurationServices.WrapperEntityIm
             OsAlarmSetEvent = new ContainerCollection<IOsAlarmSetEvent>(this, () => new OsAlarmSetEvent());
         }
 
-        public EnumOsAlarmAction ChoiceOsAlarmAction { get; set; }
+        public EnumOsAlarmAction ChoiceOsAlarmAction { get => Get<EnumOsAlarmAction>(); set => Set(value); }
 
         public ContainerCollection<IOsAlarmActivateTask> OsAlarmActivateTask { get; }
 
@@ -362,19 +385,19 @@ namespace torneTec.SystemDesk.Libraries.EcuConfigurationServices.WrapperEntityIm
 
     public class OsAlarmActivateTask : ContainerBase, IOsAlarmActivateTask
     {
-        public string OsAlarmActivateTaskRef { get; set; }
+        public string OsAlarmActivateTaskRef { get => Get<string>(); set => Set(value); }
     }
 
     public class OsAlarmCallback : ContainerBase, IOsAlarmCallback
     {
-        public string OsAlarmCallbackName { get; set; }
+        public string OsAlarmCallbackName { get => Get<string>(); set => Set(value); }
     }
 
     public class OsAlarmSetEvent : ContainerBase, IOsAlarmSetEvent
     {
-        public string OsAlarmSetEventTaskRef { get; set; }
+        public string OsAlarmSetEventTaskRef { get => Get<string>(); set => Set(value); }
 
-        public string OsAlarmSetEventRef { get; set; }
+        public string OsAlarmSetEventRef { get => Get<string>(); set => Set(value); }
     }
 
     public class Rte : Module, IRte
@@ -392,9 +415,9 @@ namespace torneTec.SystemDesk.Libraries.EcuConfigurationServices.WrapperEntityIm
 
     public class RteOsInteraction : ContainerBase, IRteOsInteraction
     {
-        public string RteOsCounterRef { get; set; }
+        public string RteOsCounterRef { get => Get<string>(); set => Set(value); }
 
-        public double RteOsCounterSecondsPerTicks { get; set; }
+        public double RteOsCounterSecondsPerTicks { get => Get<double>(); set => Set(value); }
     }
 
     public class SwComponentInstance : ContainerBase, ISwComponentInstance
@@ -412,20 +435,20 @@ namespace torneTec.SystemDesk.Libraries.EcuConfigurationServices.WrapperEntityIm
 
     public class ExclusiveAreaImplementation : ContainerBase, IExclusiveAreaImplementation
     {
-        public string ExclusiveAreaRef { get; set; }
+        public string ExclusiveAreaRef { get => Get<string>(); set => Set(value); }
 
-        public string RteExclusiveAreaOsResourceRef { get; set; }
+        public string RteExclusiveAreaOsResourceRef { get => Get<string>(); set => Set(value); }
     }
 
     public class RteInterrunableVariable : ContainerBase, IRteInterrunableVariable
     {
-        public string InterRunnableVariableRef { get; set; }
+        public string InterRunnableVariableRef { get => Get<string>(); set => Set(value); }
 
-        public EnumIrvImplMechanism IrvImplMechanism { get; set; }
+        public EnumIrvImplMechanism IrvImplMechanism { get => Get<EnumIrvImplMechanism>(); set => Set(value); }
 
-        public EnumRteOsInterruptBlockingMethod RteOsInterruptBlockingMethod { get; set; }
+        public EnumRteOsInterruptBlockingMethod RteOsInterruptBlockingMethod { get => Get<EnumRteOsInterruptBlockingMethod>(); set => Set(value); }
 
-        public string RteIrvOsResourceRef { get; set; }
+        public string RteIrvOsResourceRef { get => Get<string>(); set => Set(value); }
     }
 }
 
@@ -476,6 +499,8 @@ namespace torneTec.SystemDesk.Libraries.EcuConfigurationServices.WrapperEntityIm
             {
                 return;
             }
+            wrapper.Name = container.Name;
+            wrapper.source = container;
             foreach (var parameter in container.ParameterValues)
             {
                 SetValue(wrapper, parameter.DefinitionReference, parameter.Value);
@@ -490,7 +515,7 @@ namespace torneTec.SystemDesk.Libraries.EcuConfigurationServices.WrapperEntityIm
             }
         }
 
-        private static System.Reflection.PropertyInfo Property(ContainerBase wrapper, string definitionReference)
+        internal static System.Reflection.PropertyInfo Property(ContainerBase wrapper, string definitionReference)
         {
             return wrapper.GetType().GetProperty(definitionReference.Split('/').Last());
         }
@@ -516,36 +541,39 @@ namespace torneTec.SystemDesk.Libraries.EcuConfigurationServices.WrapperEntityIm
 
     public static class EntityExport
     {
-        /// <summary>Writes the wrapper back: the module configuration's containers become the wrapper's.</summary>
+        /// <summary>Writes the wrapper back into the module configuration: the containers of the definitions that the
+        /// wrapper models become the wrapper's, each keeping what the wrapper doesn't model; the others stay.</summary>
         public static void Export(ModuleConfiguration moduleConfiguration, IModule wrapper)
         {
-            var ecu = moduleConfiguration.Owner as EcuConfiguration;
-            moduleConfiguration.Container.Clear();
-            moduleConfiguration.Container.AddRange(((ContainerBase)wrapper).SubContainers()
-                .Select(s => ExportContainer(ecu, s.Value, moduleConfiguration.DefinitionReference + "/" + s.Key)));
+            ExportSubContainers(moduleConfiguration.Owner as EcuConfiguration, moduleConfiguration.Container, (ContainerBase)wrapper, moduleConfiguration.DefinitionReference);
         }
 
+        private static void ExportSubContainers(EcuConfiguration ecu, List<EcuConfigurationContainer> containers, ContainerBase wrapper, string definition)
+        {
+            containers.RemoveAll(c => EntityImport.Property(wrapper, c.DefinitionReference)?.GetValue(wrapper) is ContainerBase or IContainerCollection);
+            containers.AddRange(wrapper.SubContainers().Select(s => ExportContainer(ecu, s.Value, definition + "/" + s.Key)));
+        }
+
+        /// <summary>The container it was imported from, or a new one, with the values that were imported or set.</summary>
         private static EcuConfigurationContainer ExportContainer(EcuConfiguration ecu, ContainerBase wrapper, string definition)
         {
-            var container = new EcuConfigurationContainer { Name = wrapper.Name, DefinitionReference = definition };
-            foreach (var property in wrapper.GetType().GetProperties())
+            var container = wrapper.source ?? new EcuConfigurationContainer { Name = wrapper.Name, DefinitionReference = definition };
+            var references = wrapper.GetType().GetProperties().Where(p => p.GetValue(wrapper) is IList<string>)
+                .ToDictionary(p => p.Name, p => (IEnumerable<string>)p.GetValue(wrapper));
+            foreach (var value in wrapper.values.Where(v => v.Value != null && v.Key.EndsWith("Ref")))
             {
-                object value = property.GetValue(wrapper);
-                string propertyDefinition = definition + "/" + property.Name;
-                if (value is IList<string>)
-                {
-                    container.ReferenceValues.AddRange(((IList<string>)value).Select(v => new ReferenceValue(propertyDefinition, new ValueReference(ecu, v))));
-                }
-                else if (property.GetSetMethod() != null && value != null && property.Name.EndsWith("Ref"))
-                {
-                    container.ReferenceValues.Add(new ReferenceValue(propertyDefinition, new ValueReference(ecu, value.ToString())));
-                }
-                else if (property.GetSetMethod() != null && value != null)
-                {
-                    container.ParameterValues.Add(new ParameterValue(propertyDefinition, Convert.ToString(value, CultureInfo.InvariantCulture)));
-                }
+                references.Add(value.Key, new[] { value.Value.ToString() });
             }
-            container.SubContainers.AddRange(wrapper.SubContainers().Select(s => ExportContainer(ecu, s.Value, definition + "/" + s.Key)));
+            foreach (string name in wrapper.values.Keys.Concat(references.Keys))
+            {
+                container.ParameterValues.RemoveAll(p => p.DefinitionReference.EndsWith("/" + name));
+                container.ReferenceValues.RemoveAll(r => r.DefinitionReference.EndsWith("/" + name));
+            }
+            container.ParameterValues.AddRange(wrapper.values.Where(v => v.Value != null && !references.ContainsKey(v.Key))
+                .Select(v => new ParameterValue(container.DefinitionReference + "/" + v.Key, Convert.ToString(v.Value, CultureInfo.InvariantCulture))));
+            container.ReferenceValues.AddRange(references.SelectMany(r => r.Value
+                .Select(v => new ReferenceValue(container.DefinitionReference + "/" + r.Key, new ValueReference(ecu, v)))));
+            ExportSubContainers(ecu, container.SubContainers, wrapper, container.DefinitionReference);
             return container;
         }
     }

@@ -53,9 +53,9 @@ namespace DDExtractor.Tests
                 "<EcuConfiguration><Module Name='Os' Definition='/A/Os'><Container Name='Res1' Definition='OsResource'/></Module><Module Name='Rte' Definition='/A/Rte'>"
                 + "<Container Name='I' Definition='SwComponentInstance'>"
                 + "<Container Name='IrvPcp' Definition='RteInterrunableVariable'><Reference Definition='InterRunnableVariableRef' Value='/C/IB/IrvPcp'/></Container>"
-                + "<Container Name='IrvInts' Definition='RteInterrunableVariable'><Reference Definition='InterRunnableVariableRef' Value='/C/IB/IrvInts'/></Container>"
+                + "<Container Name='IrvInts' Definition='RteInterrunableVariable'><Reference Definition='InterRunnableVariableRef' Value='/C/IB/IrvInts'/><Parameter Definition='IrvImplMechanism' Value='Pcp'/></Container>"
                 + "<Container Name='IrvOsRes' Definition='RteInterrunableVariable'><Reference Definition='InterRunnableVariableRef' Value='/C/IB/IrvOsRes'/>"
-                + "<Parameter Definition='IrvImplMechanism' Value='Pcp'/><Reference Definition='RteIrvOsResourceRef' Value='/Os/Res1'/></Container></Container></Module></EcuConfiguration>");
+                + "<Parameter Definition='IrvImplMechanism' Value='Pcp'/><Parameter Definition='RteOsInterruptBlockingMethod' Value='OsIntLock'/><Reference Definition='RteIrvOsResourceRef' Value='/Os/Res1'/></Container></Container></Module></EcuConfiguration>");
             foreach (string irv in new[] { "IrvPcp", "IrvInts", "IrvOsRes" })
             {
                 host.Part.AddIrvAccessExtractor(Host.Dd("/P/Os/" + irv), new RteIrvPort { SystemDeskEntity = Entity("/C/IB/" + irv) });
