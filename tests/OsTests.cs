@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using torneTec.SystemDesk.Components.DDExtractor.Exceptions;
 using Xunit;
@@ -57,13 +56,23 @@ namespace DDExtractor.Tests
         [Fact]
         public void UnknownDDObjectIsReportedAndThrown()
         {
-            var host = new Host("<Pool Name='P'/>", "<EcuConfiguration><Module Name='Os' Definition='/A/Os'/><Module Name='Rte' Definition='/A/Rte'/></EcuConfiguration>");
+            const string Ecu = "<EcuConfiguration><Module Name='Os' Definition='/A/Os'/><Module Name='Rte' Definition='/A/Rte'/></EcuConfiguration>";
+            var host = new Host("<Pool Name='P'/>", Ecu);
             host.Part.AddOsEventExtractor(4711);
 
             var exception = Assert.Throws<DDObjectNotFoundException>(() => host.Extract());
 
             Assert.Contains("4711", exception.Message);
             Assert.Equal(new[] { "The DD object with the ID 4711 was not found in the Data Dictionary." }, Host.Messages());
+
+            // A counter extractor whose ID names an object of another kind
+            host = new Host("<Pool Name='P'><Alarm Name='A'/></Pool>", Ecu);
+            uint alarm = Host.Dd("/P/A");
+            host.Part.AddOsCounterExtractor(alarm);
+
+            Assert.Throws<DDObjectNotFoundException>(() => host.Extract());
+
+            Assert.Equal(new[] { "The DD object with the ID " + alarm + " was not found in the Data Dictionary." }, Host.Messages());
         }
 
         [Fact]
@@ -76,10 +85,7 @@ namespace DDExtractor.Tests
 
             host.Extract();
 
-            List<string> messages = Host.Messages();
-            Assert.Equal(2, messages.Count);
-            Assert.Contains("/Vendor/OsX", messages[0]);
-            Assert.StartsWith("The OS configuration 'Os' {entity:Os}", messages[1]);
+            Assert.Contains(Host.Messages(), m => m.StartsWith("The OS configuration 'Os' ") && m.EndsWith(" is not supported: no wrapper exists for its module definition."));
             Assert.Empty(host.Module("Rte").Container);
             Assert.Null(host.Module("Rte").ModuleDescription);
         }

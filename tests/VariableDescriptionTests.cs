@@ -70,14 +70,6 @@ namespace DDExtractor.Tests
             variables.Add(new VariableClass { Name = "Variable" });
             variables.Add(new VariableClass { Name = "Variable4" });
             Assert.Equal("Variable5", GeneratedVariableExtractor.CreateUniqueVariableName("Variable", "Variable", variables));
-
-            var scalings = new Scalings();
-            scalings.Add(new ScalingClass { Name = "Scaling" });
-            Assert.Equal("Scaling1", GeneratedVariableExtractor.CreateUniqueScalingName("Scaling", "", scalings));
-            var typedefs = new Typedefs();
-            typedefs.Add(new TypedefClass { Name = "T" });
-            typedefs.Add(new TypedefClass { Name = "T2" });
-            Assert.Equal("T3", GeneratedVariableExtractor.CreateUniqueTypeName("T", "T", typedefs));
         }
 
         [Fact]

@@ -21,7 +21,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor.Exceptions
     public class WriteToEntityCopyException : Exception
     {
         public WriteToEntityCopyException(EcuConfigurationContainer container)
-            : base(string.Format(Strings.WriteToEntityCopy, container?.Name))
+            : base(Strings.ContainerToWriteNotFound)
         {
         }
     }

@@ -40,6 +40,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
         {
             CheckDDHandle(DDID);
             var ddCounter = new DSCDDCounter(DDID);
+            CheckDDHandle(ddCounter.Handle);
 
             // Add the counter, if it is not present
             osCounter = osConfig.OsCounter.GetContainerByName(ddCounter.Name); 
