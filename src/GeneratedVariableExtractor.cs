@@ -469,6 +469,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                     index = var.GetFormat(ref temp, 0);
                     if (string.IsNullOrEmpty(temp))
                     {
+                        formatString = string.Empty;
                         break;
                     }
                     else if (string.IsNullOrEmpty(formatString))

@@ -87,7 +87,7 @@ namespace DDExtractor.Tests
 
             var rteSections = host.Module("Rte").ModuleDescription.ResourceConsumption.MemorySections;
             Assert.Equal(
-                new[] { "RTE_CODE Code", "CONST Const", "INIT ValuesUninit", "NOINIT Values" },
+                new[] { "RTE_CODE Code", "CONST Const", "INIT Values", "NOINIT ValuesUninit" },
                 rteSections.Select(s => s.Name + " " + s.SectionType));
             Assert.Equal(new object[] { ".text", 4, "code", swAddrMethod, "d" }, new object[] { rteSections[0].SectionName, rteSections[0].Alignment, rteSections[0].Description, rteSections[0].SwAddrMethods[0].LibraryElementLink, rteSections[0].SwAddrMethods[0].Description });
             Assert.Equal("SCHM_CODE Code", host.Module("SchM").ModuleDescription.ResourceConsumption.MemorySections.Select(s => s.Name + " " + s.SectionType).Single());

@@ -15,7 +15,8 @@ namespace DDExtractor.Tests
                 + "<Group Name='PMs'><ProtectionMechanism Name='PmMutex' ResourceRef='/P/Os/Res/Rte_Mutex'/><ProtectionMechanism Name='PmLinked' ResourceRef='/P/Os/Res/Rte_Linked'/>"
                 + "<ProtectionMechanism Name='PmSpin' ResourceRef='/P/Os/Res/Rte_Spin'/></Group>"
                 + "<Group Name='Res'><Resource Name='Rte_Mutex' Kind='OS_RESOURCE_MUTEX' Description='m'/><Resource Name='Rte_Linked' Kind='OS_RESOURCE_RESOURCE' LinkedResourceRef='/P/Os/Res/Rte_Base'/>"
-                + "<Resource Name='Rte_Base' Kind='OS_RESOURCE_MUTEX' Description='b'/><Resource Name='Rte_Spin' Kind='OS_RESOURCE_SPINLOCK'/></Group></RTOS></Pool>",
+                + "<Resource Name='Rte_Base' Kind='OS_RESOURCE_MUTEX' Description='b'/><Resource Name='Rte_Spin' Kind='OS_RESOURCE_SPINLOCK'/>"
+                + "<Resource Name='Rte_NoLink' Kind='OS_RESOURCE_RESOURCE'/></Group></RTOS></Pool>",
                 "<EcuConfiguration><Module Name='Os' Definition='/A/Os'>"
                 + "<Container Name='T1' Definition='OsTask'><Reference Definition='OsTaskResourceRef' Value='/Os/Rte_Old'/></Container><Container Name='T2' Definition='OsTask'/>"
                 + "<Container Name='Rte_Old' Definition='OsResource'/>"
@@ -26,6 +27,7 @@ namespace DDExtractor.Tests
                 host.Part.AddOsResourceExtractor(Host.Dd("/P/Os/Res/Rte_Mutex"));
                 host.Part.AddOsResourceExtractor(Host.Dd("/P/Os/Res/Rte_Linked"));
                 host.Part.AddOsResourceExtractor(Host.Dd("/P/Os/Res/Rte_Spin"));
+                host.Part.AddOsResourceExtractor(Host.Dd("/P/Os/Res/Rte_NoLink"));
                 host.Extract();
             }
 
@@ -34,6 +36,9 @@ namespace DDExtractor.Tests
             Assert.Equal(new[] { "/Os/Rte_Base" }, host.Refs("/Os/Rte_Linked", "OsResourceLinkedResourceRef"));
             Assert.Equal("b", host.Param("/Os/Rte_Base", "Description"));
             Assert.Equal("SPINLOCK", host.Param("/Os/Rte_Spin", "OsResourceProperty"));
+            Assert.Equal("LINKED", host.Param("/Os/Rte_NoLink", "OsResourceProperty"));
+            Assert.Empty(host.Refs("/Os/Rte_NoLink", "OsResourceLinkedResourceRef"));
+            Assert.DoesNotContain(host.Module("Os").Container, c => string.IsNullOrEmpty(c.Name));
             Assert.Equal(new[] { "/Os/Rte_Mutex", "/Os/Rte_Linked", "/Os/Rte_Base" }, host.Refs("/Os/T1", "OsTaskResourceRef"));
             Assert.Equal(new[] { "/Os/Rte_Spin" }, host.Refs("/Os/T2", "OsTaskResourceRef"));
             Assert.Null(host.Container("/Os/Rte_Old"));

@@ -74,7 +74,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                         if (errorCode == 0)
                         {
                             var protMech = task.GetProtectionMechanismRefTarget(propertyName, ref errorCode);
-                            var protMechResource = protMech.GetResourceRefTarget(ref errorCode);
+                            var protMechResource = errorCode == 0 ? protMech.GetResourceRefTarget(ref errorCode) : null;
                             if (protMechResource != null && 
                                 protMechResource.Handle != DdCDDConstants._NOT_A_DDHANDLE &&
                                 protMechResource.Name == ddObject.Name)
@@ -123,6 +123,10 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                     }
                     ushort errorCode = 0;
                     var resourceRefTarget = ddResource.GetLinkedResourceRefTarget(ref errorCode);
+                    if (errorCode != 0)
+                    {
+                        break;
+                    }
                     var osResourceRefTarget = osConfig.OsResource.GetContainerByName(resourceRefTarget.Name);
                     if (osResourceRefTarget == null)
                     {

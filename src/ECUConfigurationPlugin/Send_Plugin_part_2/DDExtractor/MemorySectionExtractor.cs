@@ -130,7 +130,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                                 bool initialized = false;
                                 ddVarClass.GetInitAtDefinition(ref initialized);
 
-                                if (initialized)
+                                if (!initialized)
                                 {
                                     memSection.SectionType = MemorySectionType.ValuesUninit;
                                 }
