@@ -81,9 +81,9 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                     break;
                 case ProtectionMechanismKindEnum.OsResource_AR3:
                     SetImplMechanism(targetExecEntityRef, EnumExclusiveAreaImplMechanism.OsResource);
-                    ushort zeroOsResourceRef = 0;
-                    var ddObject = ddProtectionMechanism.GetResourceRefTarget(ref zeroOsResourceRef);
-                    if (zeroOsResourceRef == 0)
+                    ushort errorCode = 0;
+                    var ddObject = ddProtectionMechanism.GetResourceRefTarget(ref errorCode);
+                    if (errorCode == 0)
                     {
                         String name = (string)GetDDProperty<String>(ddObject.GetName);
                         EcuConfigurationContainer osResource = FindOSResource(name);

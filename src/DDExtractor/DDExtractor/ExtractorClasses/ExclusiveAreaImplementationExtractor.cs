@@ -25,10 +25,10 @@ namespace torneTec.SystemDesk.Components.DDExtractor
             {
                 // OsResource protection?
                 // then a OsResource reference (textual) must be set
-                var zeroOsResourceRef = (ushort)0;
-                DSCDDResource ddObject = ddProtectionMechanism.GetResourceRefTarget(ref zeroOsResourceRef);
+                var errorCode = (ushort)0;
+                DSCDDResource ddObject = ddProtectionMechanism.GetResourceRefTarget(ref errorCode);
 
-                if (zeroOsResourceRef == 0)
+                if (errorCode == 0)
                 {
                     var osResource = osConfig.OsResource.GetContainerByName(ddObject.Name);
 

@@ -31,7 +31,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
             uint ddHandle = ddSubsystem.Handle;
             CheckDDHandle(ddHandle);
 
-            ushort zeroOsResourceRef = 0;
+            ushort errorCode = 0;
 
             // evaluate current directory of SD:
             string pStringCurrentDir = Directory.GetCurrentDirectory();
@@ -64,27 +64,27 @@ namespace torneTec.SystemDesk.Components.DDExtractor
 
             // get all modules
 
-            List<uint> ehModulesForSubsystem = ddSubsystem.GetChildrenByRegExp(".*", ObjectKindEnum.DSO_OK_MODULE_OBJECT, ref zeroOsResourceRef);
+            List<uint> ehModulesForSubsystem = ddSubsystem.GetChildrenByRegExp(".*", ObjectKindEnum.DSO_OK_MODULE_OBJECT, ref errorCode);
 
             // iterate over all modules
             foreach (uint ehModuleForSubsystem in ehModulesForSubsystem)
             {
                 var ddModule = new DSCDDModule(ehModuleForSubsystem);
-                DSCDDObject ddModuleInfo =  ddModule.GetModuleInfo(ref zeroOsResourceRef);
+                DSCDDObject ddModuleInfo =  ddModule.GetModuleInfo(ref errorCode);
 
                 // get all files
-                List<uint> ehFilesForModule = ddModuleInfo.GetChildrenByRegExp(".*", ObjectKindEnum.DSO_OK_FILEINFO_OBJECT, ref zeroOsResourceRef);
+                List<uint> ehFilesForModule = ddModuleInfo.GetChildrenByRegExp(".*", ObjectKindEnum.DSO_OK_FILEINFO_OBJECT, ref errorCode);
 
                 // iterate over all files
                 foreach (uint ehFile in ehFilesForModule)
                 {
                     DSCDDFileInfo ddFileInfo = new DSCDDFileInfo(ehFile);
                     FileTypeEnum type = FileTypeEnum.DSC_FT_SOURCE;
-                    zeroOsResourceRef = ddFileInfo.GetFileType(ref type);
+                    errorCode = ddFileInfo.GetFileType(ref type);
                     if (FileTypeEnum.DSC_FT_OBJECT == type)
                     {
                         string ehResult = String.Empty;
-                        zeroOsResourceRef = ddFileInfo.GetFileName(ref ehResult);
+                        errorCode = ddFileInfo.GetFileName(ref ehResult);
 
                         var sourceReference = CodeDescriptor.AddNewCodeFileURI();
 

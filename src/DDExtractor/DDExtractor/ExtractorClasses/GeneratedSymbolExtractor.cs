@@ -119,7 +119,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
         private static XmlElement GetTypdefWithComponents(XmlDocument doc, uint hVariable, XmlElement parent)
         {
             var variable = new DSCDDVariable(hVariable);
-            var zeroOsResourceRef = (ushort)0;
+            var errorCode = (ushort)0;
             XmlElement newXmlElement = GetTypedef(doc, variable);
 
             if (parent == null)
@@ -131,7 +131,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                 parent.AppendChild(newXmlElement);
             }
 
-            List<uint> components = variable.GetComponents(ref zeroOsResourceRef);
+            List<uint> components = variable.GetComponents(ref errorCode);
             if (components != null && components.Count > 0)
             {
                 XmlElement componentElement = doc.CreateElement("Components");

@@ -208,15 +208,15 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                                 this.osAlarm.OsAlarmAction.ChoiceOsAlarmAction
                                    = EnumOsAlarmAction.OsAlarmSetEvent;
 
-                                IOsAlarmSetEvent osAlarmActTask = null;
+                                IOsAlarmSetEvent osAlarmSetEvent = null;
                                 if (this.osAlarm.OsAlarmAction.OsAlarmSetEvent != null
                                     && this.osAlarm.OsAlarmAction.OsAlarmSetEvent.Count > 0)
                                 {
-                                    osAlarmActTask = this.osAlarm.OsAlarmAction.OsAlarmSetEvent[0];
+                                    osAlarmSetEvent = this.osAlarm.OsAlarmAction.OsAlarmSetEvent[0];
                                 }
                                 else
                                 {
-                                    osAlarmActTask =
+                                    osAlarmSetEvent =
                                         this.osAlarm.OsAlarmAction.OsAlarmSetEvent.AddNew(
                                         EnumOsAlarmAction.OsAlarmSetEvent.ToString());
                                 }
@@ -230,16 +230,16 @@ namespace torneTec.SystemDesk.Components.DDExtractor
 
                                     if (refOSTask != null)
                                     {
-                                        if (osAlarmActTask.OsAlarmSetEventTaskRef
+                                        if (osAlarmSetEvent.OsAlarmSetEventTaskRef
                                             != refOSTask.ToString())
                                         {
-                                            osAlarmActTask.OsAlarmSetEventTaskRef
+                                            osAlarmSetEvent.OsAlarmSetEventTaskRef
                                                 = refOSTask.ToString();
                                         }
                                     }
                                     else
                                     {
-                                        osAlarmActTask.OsAlarmSetEventTaskRef = null;
+                                        osAlarmSetEvent.OsAlarmSetEventTaskRef = null;
                                     }
                                 }
 
@@ -252,16 +252,16 @@ namespace torneTec.SystemDesk.Components.DDExtractor
 
                                     if (refOsEvent != null)
                                     {
-                                        if (osAlarmActTask.OsAlarmSetEventRef
+                                        if (osAlarmSetEvent.OsAlarmSetEventRef
                                             != refOsEvent.ToString())
                                         {
-                                            osAlarmActTask.OsAlarmSetEventRef
+                                            osAlarmSetEvent.OsAlarmSetEventRef
                                                 = refOsEvent.ToString();
                                         }
                                     }
                                     else
                                     {
-                                        osAlarmActTask.OsAlarmSetEventRef = null;
+                                        osAlarmSetEvent.OsAlarmSetEventRef = null;
                                     }
                                 }
 

@@ -100,12 +100,12 @@ namespace torneTec.SystemDesk.Components.DDExtractor
         private bool IsWaitPointEvent(RteViewEvent rteViewEvent)
         {
             bool isWaitPointEvent = false;
-            var rteEvent1 = rteViewEvent as RteDataReceivedEvent;
-            var rteEvent2 = rteViewEvent as RteAsynchronousServerCallReturnsEvent;
-            var rteEvent3 = rteViewEvent as RteDataSendCompletedEvent;
-            isWaitPointEvent |= rteEvent1 != null && rteEvent1.WaitPoint != null;
-            isWaitPointEvent |= rteEvent2 != null && rteEvent2.WaitPoint != null;
-            isWaitPointEvent |= rteEvent3 != null && rteEvent3.WaitPoint != null;
+            var dataReceivedEvent = rteViewEvent as RteDataReceivedEvent;
+            var serverCallReturnsEvent = rteViewEvent as RteAsynchronousServerCallReturnsEvent;
+            var dataSendCompletedEvent = rteViewEvent as RteDataSendCompletedEvent;
+            isWaitPointEvent |= dataReceivedEvent != null && dataReceivedEvent.WaitPoint != null;
+            isWaitPointEvent |= serverCallReturnsEvent != null && serverCallReturnsEvent.WaitPoint != null;
+            isWaitPointEvent |= dataSendCompletedEvent != null && dataSendCompletedEvent.WaitPoint != null;
 
             return isWaitPointEvent;
         }

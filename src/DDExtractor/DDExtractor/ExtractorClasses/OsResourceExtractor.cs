@@ -157,17 +157,17 @@ namespace torneTec.SystemDesk.Components.DDExtractor
             List<OSResourceExtractor> osResourceExtractors) 
         {
             // delete unreferenced entities
-            var frameCandidatesForRemoval = new List<IOsResource>();
+            var resourceCandidatesForRemoval = new List<IOsResource>();
             foreach (var osResource in osConfigWrapper.OsResource)
             {
                 string name = osResource.GetName();
                 if (!string.IsNullOrEmpty(name) && name.StartsWith("Rte_"))
                 {
-                    frameCandidatesForRemoval.Add(osResource);
+                    resourceCandidatesForRemoval.Add(osResource);
                 }
             }
 
-            var framesReferenced = new List<IOsResource>();
+            var resourcesReferenced = new List<IOsResource>();
             var taskResourceMap = new Dictionary<IOsTask, List<IOsResource>>();
 
             foreach (var osResourceExtractor in osResourceExtractors)
@@ -177,9 +177,9 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                 {
                     foreach (var osResource in osResourceExtractor.OsResources)
                     {
-                        if (!framesReferenced.Contains(osResource))
+                        if (!resourcesReferenced.Contains(osResource))
                         {
-                            framesReferenced.Add(osResource);
+                            resourcesReferenced.Add(osResource);
                         }
                     }
                 }
@@ -206,9 +206,9 @@ namespace torneTec.SystemDesk.Components.DDExtractor
             }
 
             // delete unreferenced entities
-            foreach (var frame in frameCandidatesForRemoval)
+            foreach (var osResource in resourceCandidatesForRemoval)
             {
-                if (framesReferenced.Count == 0 || !framesReferenced.Contains(frame))
+                if (resourcesReferenced.Count == 0 || !resourcesReferenced.Contains(osResource))
                 {
                     // first search for references (very time consuming algorithm)
                     foreach (var osTask in osConfigWrapper.OsTask)
@@ -217,7 +217,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                         foreach (string reference in osTask.OsTaskResourceRef)
                         {
                             var resourceTarget = osConfigWrapper.GetReferenceTarget(reference) as IOsResource;
-                            if (resourceTarget != null && resourceTarget == frame)
+                            if (resourceTarget != null && resourceTarget == osResource)
                             {
                                 foundReferences.Add(reference);
                             }
@@ -228,7 +228,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                             osTask.OsTaskResourceRef.Remove(reference);
                         }
                     }
-                    osConfigWrapper.OsResource.Remove(frame);
+                    osConfigWrapper.OsResource.Remove(osResource);
                 }
             }
 
