@@ -152,8 +152,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
         /// <param name="parentGroupType"></param>
         private static void CreateVDChildGroups(BlockGroup vdParentGroup, DSCDDVariableGroup ddParentGroup, Dictionary<uint, IVDVariable> variableDictionary, VDBlockGroupTypeConstants parentGroupType)
         {
-            DdCChildObjectIterator<DSCDDVariableGroup> ddGroupIterator = null;
-            ddGroupIterator = new DdCChildObjectIterator<DSCDDVariableGroup>(ddParentGroup);
+            var ddGroupIterator = new DdCChildObjectIterator<DSCDDVariableGroup>(ddParentGroup);
             foreach (DSCDDVariableGroup ddGroup in ddGroupIterator)
             {
                 VDVariableClassificationConstants varDesClassification = VDVariableClassificationConstants.Auto; // default is auto
@@ -184,12 +183,11 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                     BlockGroup vdGroup = new BlockGroupClass();
                     vdGroup.Name = ddGroup.Name;
                     vdGroup.Type = currentGroupType;
-                    BlockGroup newVdGroup = vdGroup;
 
                     bool alreadyExisted = false;
                     foreach (BlockGroup be in vdParentGroup.SubGroups)
                     {
-                        if (be.Name == newVdGroup.Name)
+                        if (be.Name == vdGroup.Name)
                         {
                             associatedVDGroup = be;
                             alreadyExisted = true;
@@ -199,7 +197,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
 
                     if (!alreadyExisted)
                     {
-                        associatedVDGroup = vdParentGroup.SubGroups.Add(newVdGroup);
+                        associatedVDGroup = vdParentGroup.SubGroups.Add(vdGroup);
                     }
                 }
 
@@ -243,8 +241,8 @@ namespace torneTec.SystemDesk.Components.DDExtractor
             foreach (uint handle in variableHandles)
             {
                 DSCDDVariable ddVariable = new DSCDDVariable(handle);
-                uint typeHandle = (uint)0;
-                ddVariable.GetType(ref typeHandle, (ushort)0);
+                uint typeHandle = 0;
+                ddVariable.GetType(ref typeHandle, 0);
 
                 if ((typeHandle != DdCDDConstants._NOT_A_DDHANDLE) && (!handles.Contains(typeHandle)))
                 {
@@ -268,7 +266,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
             {
                 DSCDDVariable ddVariable = new DSCDDVariable(handle);
                 ushort index = 0;
-                DSCDDScaling ddScaling = ddVariable.GetScalingTarget(ref index, (ushort)0);
+                DSCDDScaling ddScaling = ddVariable.GetScalingTarget(ref index, 0);
                 if (ddScaling.Handle != DdCDDConstants._NOT_A_DDHANDLE)
                 {
                     if (!scalingHandles.ContainsKey(ddScaling.Handle))
@@ -419,14 +417,14 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                 variable.Kind = kind;
 
                 uint typeHandle = DdCDDConstants._NOT_A_DDHANDLE;
-                ddVariable.GetType(ref typeHandle, (ushort)0);
+                ddVariable.GetType(ref typeHandle, 0);
                 if (typeDictionary.ContainsKey(typeHandle))
                 {
                     variable.Typedef = typeDictionary[typeHandle];
                 }
 
                 ushort index = 0;
-                DSCDDScaling ddScaling = ddVariable.GetScalingTarget(ref index, (ushort)0);
+                DSCDDScaling ddScaling = ddVariable.GetScalingTarget(ref index, 0);
                 if (scalingsDictionary.ContainsKey(ddScaling.Handle))
                 {
                     variable.Scaling = scalingsDictionary[ddScaling.Handle];
@@ -543,8 +541,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                         string[] symbolNames = typedefNode.Attributes["SymbolName"].Value.Split(new char[] { '.' });
                         if ((symbolNames.Length > level) && (symbolNames[level] == hierarchy[level]))
                         {
-                            int mark = 0;
-                            ((XmlElement)typedefNode).SetAttribute("Mark", mark.ToString());
+                            ((XmlElement)typedefNode).SetAttribute("Mark", "0");
                             MarkComponent(typedefNode, hierarchy, level + 1);
                             break;
                         }

@@ -85,7 +85,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                     var ddObject = ddProtectionMechanism.GetResourceRefTarget(ref errorCode);
                     if (errorCode == 0)
                     {
-                        String name = (string)GetDDProperty<String>(ddObject.GetName);
+                        String name = GetDDProperty<String>(ddObject.GetName);
                         EcuConfigurationContainer osResource = FindOSResource(name);
                         SetOsResourceRef(targetExecEntityRef, osResource);
                     }

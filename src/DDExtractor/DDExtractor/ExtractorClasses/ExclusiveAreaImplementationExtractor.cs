@@ -25,7 +25,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
             {
                 // OsResource protection?
                 // then a OsResource reference (textual) must be set
-                var errorCode = (ushort)0;
+                ushort errorCode = 0;
                 DSCDDResource ddObject = ddProtectionMechanism.GetResourceRefTarget(ref errorCode);
 
                 if (errorCode == 0)

@@ -28,8 +28,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
         public override void Extract(IRte rteConfig, IOs osConfig)
         {
             var ddSubsystem = new DSCDDSubsystem(DDID);
-            uint ddHandle = ddSubsystem.Handle;
-            CheckDDHandle(ddHandle);
+            CheckDDHandle(ddSubsystem.Handle);
 
             ushort errorCode = 0;
 

@@ -119,7 +119,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
         private static XmlElement GetTypdefWithComponents(XmlDocument doc, uint hVariable, XmlElement parent)
         {
             var variable = new DSCDDVariable(hVariable);
-            var errorCode = (ushort)0;
+            ushort errorCode = 0;
             XmlElement newXmlElement = GetTypedef(doc, variable);
 
             if (parent == null)
@@ -140,8 +140,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                 foreach (var component in components)
                 {
                     var componentInfo = new DSCDDObject(component);
-                    DdCChildObjectIterator<DSCDDVariable> children = null;
-                    children = new DdCChildObjectIterator<DSCDDVariable>(componentInfo);
+                    var children = new DdCChildObjectIterator<DSCDDVariable>(componentInfo);
                     foreach (DSCDDVariable child in children)
                     {
                         GetTypdefWithComponents(doc, child.Handle, componentElement);
@@ -171,8 +170,8 @@ namespace torneTec.SystemDesk.Components.DDExtractor
 
             XmlElement typedefElement = doc.CreateElement("Typedef");
             typedefElement.SetAttribute("BaseType", GetSymbolTypeName(type));
-            typedefElement.SetAttribute("SymbolName", GetSymbolName((ddVariable).Handle));
-            var width = (uint)0;
+            typedefElement.SetAttribute("SymbolName", GetSymbolName(ddVariable.Handle));
+            uint width = 0;
             ddVariable.GetWidth(ref width);
             if (width > 0)
             {

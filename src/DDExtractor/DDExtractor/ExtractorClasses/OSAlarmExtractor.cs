@@ -71,10 +71,10 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                         = this.osAlarm.OsAlarmAutostart.AddNew(ddAutostart.Name);
 
                     osAutostart.OsAlarmAlarmTime
-                        = (long)GetDDProperty<uint>(ddAlarm.GetAutoStartStart);
+                        = GetDDProperty<uint>(ddAlarm.GetAutoStartStart);
 
                     osAutostart.OsAlarmCycleTime
-                                = (long)GetDDProperty<uint>(ddAlarm.GetAutoStartCycle);
+                                = GetDDProperty<uint>(ddAlarm.GetAutoStartCycle);
 
                     int[] indices = ddAutostart.GetIndicesOfAutoRenameProperty("ApplicationModeRef");
                     foreach (int index in indices)

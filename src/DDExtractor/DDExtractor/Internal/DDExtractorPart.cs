@@ -243,17 +243,12 @@ namespace torneTec.SystemDesk.Components.DDExtractor.Internal
       string key;
       try
       {
-        var eventExtractors = this.osEventExtractors;
-        var counterExtractors = this.osCounterExtractors;
-        var resourceExtractors = this.osResourceExtractors;
-        var alarmExtractors = this.osAlarmExtractors;
-
         if (osConfigurationWrapper != null)
         {
-          OSEventExtractor.Extract(rteConfigurationWrapper, osConfigurationWrapper, eventExtractors);
-          OSCounterExtractor.Extract(rteConfigurationWrapper, osConfigurationWrapper, counterExtractors);
-          OSResourceExtractor.Extract(rteConfigurationWrapper, osConfigurationWrapper, resourceExtractors);
-          OSAlarmExtractor.Extract(rteConfigurationWrapper, osConfigurationWrapper, alarmExtractors);
+          OSEventExtractor.Extract(rteConfigurationWrapper, osConfigurationWrapper, osEventExtractors);
+          OSCounterExtractor.Extract(rteConfigurationWrapper, osConfigurationWrapper, osCounterExtractors);
+          OSResourceExtractor.Extract(rteConfigurationWrapper, osConfigurationWrapper, osResourceExtractors);
+          OSAlarmExtractor.Extract(rteConfigurationWrapper, osConfigurationWrapper, osAlarmExtractors);
         }
 
         if (exclusiveAreaImplementationExtractors.Count > 0)
