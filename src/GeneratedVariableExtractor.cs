@@ -450,8 +450,6 @@ namespace torneTec.SystemDesk.Components.DDExtractor
             }
         }
 
-        #region needed methods
-
         private static string evaluateFormatString(DSCDDScaling ddScaling, Dictionary<uint, List<DSCDDVariable>> scalingHandles, uint currentScalingHandle, double lsb, double offset)
         {
             ushort index = 0;
@@ -742,7 +740,6 @@ namespace torneTec.SystemDesk.Components.DDExtractor
         }
 
 
-        #endregion
 
         private static BaseType GetVDBaseType(BaseTypeEnum ddBaseType)
         {
@@ -819,7 +816,6 @@ namespace torneTec.SystemDesk.Components.DDExtractor
 
 
 
-        #region could be outsourced
 
         private static string GetFormatString(double LSB, double Offset, List<BaseTypeEnum> baseTypes)
         {
@@ -919,6 +915,5 @@ namespace torneTec.SystemDesk.Components.DDExtractor
             }
             return formatString;
         }
-        #endregion
     }
 }
