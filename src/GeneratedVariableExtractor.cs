@@ -128,8 +128,8 @@ namespace torneTec.SystemDesk.Components.DDExtractor
 
         private static void CreateVDGroups(VariableDescription varDesc, Dictionary<uint, IVDVariable> variableDictionary)
         {
-            ushort ddPropertyCounter = 0;
-            DSCDDVariableGroup ddRootGroup = new DSCDDVariableGroup(@"/Pool/Variables/RTE/ASAP2/Groups", ref ddPropertyCounter);
+            ushort errorCode = 0;
+            DSCDDVariableGroup ddRootGroup = new DSCDDVariableGroup(@"/Pool/Variables/RTE/ASAP2/Groups", ref errorCode);
 
             if (ddRootGroup.Handle != DdCDDConstants._NOT_A_DDHANDLE)
             {
@@ -204,11 +204,11 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                 // get variable-references from ddObject properties
                 for (int i = 0; i < ddGroup.NumOfProperties; i++)
                 {
-                    ushort ddUInt16Value = 0;
+                    ushort errorCode = 0;
                     string ddPropName = null;
                     ddGroup.GetPropertyName(ref ddPropName, i);
 
-                    DSCDDVariable ddVariableTarget = ddGroup.GetVariableRefTarget(ddPropName, ref ddUInt16Value);
+                    DSCDDVariable ddVariableTarget = ddGroup.GetVariableRefTarget(ddPropName, ref errorCode);
 
                     if ((ddVariableTarget != null) && (ddVariableTarget.Handle != DdCDDConstants._NOT_A_DDHANDLE))
                     {
@@ -265,8 +265,8 @@ namespace torneTec.SystemDesk.Components.DDExtractor
             foreach (uint handle in variableHandles)
             {
                 DSCDDVariable ddVariable = new DSCDDVariable(handle);
-                ushort index = 0;
-                DSCDDScaling ddScaling = ddVariable.GetScalingTarget(ref index, 0);
+                ushort errorCode = 0;
+                DSCDDScaling ddScaling = ddVariable.GetScalingTarget(ref errorCode, 0);
                 if (ddScaling.Handle != DdCDDConstants._NOT_A_DDHANDLE)
                 {
                     if (!scalingHandles.ContainsKey(ddScaling.Handle))
@@ -298,9 +298,9 @@ namespace torneTec.SystemDesk.Components.DDExtractor
 
                 if (ddScaling.Handle != DdCDDConstants._NOT_A_DDHANDLE)
                 {
-                    ushort index = 0;
+                    ushort errorCode = 0;
 
-                    DSCDDUnit ddUnit = ddScaling.GetUnitRefTarget(ref index);
+                    DSCDDUnit ddUnit = ddScaling.GetUnitRefTarget(ref errorCode);
                     if (ddUnit.Handle != DdCDDConstants._NOT_A_DDHANDLE)
                     {
                         if (!unitHandles.ContainsKey(ddUnit.Handle))
@@ -423,8 +423,8 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                     variable.Typedef = typeDictionary[typeHandle];
                 }
 
-                ushort index = 0;
-                DSCDDScaling ddScaling = ddVariable.GetScalingTarget(ref index, 0);
+                ushort errorCode = 0;
+                DSCDDScaling ddScaling = ddVariable.GetScalingTarget(ref errorCode, 0);
                 if (scalingsDictionary.ContainsKey(ddScaling.Handle))
                 {
                     variable.Scaling = scalingsDictionary[ddScaling.Handle];
@@ -452,7 +452,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
 
         private static string evaluateFormatString(DSCDDScaling ddScaling, Dictionary<uint, List<DSCDDVariable>> scalingHandles, uint currentScalingHandle, double lsb, double offset)
         {
-            ushort index = 0;
+            ushort errorCode = 0;
 
             string formatString = "%g";
             ddScaling.GetFormat(ref formatString);
@@ -462,7 +462,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                 foreach (DSCDDVariable var in scalingHandles[currentScalingHandle])
                 {
                     string temp = string.Empty;
-                    index = var.GetFormat(ref temp, 0);
+                    errorCode = var.GetFormat(ref temp, 0);
                     if (string.IsNullOrEmpty(temp))
                     {
                         formatString = string.Empty;
@@ -486,7 +486,7 @@ namespace torneTec.SystemDesk.Components.DDExtractor
                     {
                         BaseTypeEnum tempBaseType;
 
-                        DSCDDTypedef ddTypedef = var.GetTypeTarget(ref index, 0);
+                        DSCDDTypedef ddTypedef = var.GetTypeTarget(ref errorCode, 0);
                         if (ddTypedef.Handle != DdCDDConstants._NOT_A_DDHANDLE)
                         {
                             tempBaseType = BaseTypeEnum.UNDEFINED;
